@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Microsoft.Web.WebView2.WinForms;
-using Project_Veldevex.Forms;
 using Microsoft.Win32;
 using Timer = System.Windows.Forms.Timer;
 using Microsoft.Web.WebView2.Core;

@@ -218,6 +218,7 @@ namespace Project_Veldevex
             Shown += MainForm_Shown;
         }
 
+#if WINDOWS
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
@@ -225,6 +226,7 @@ namespace Project_Veldevex
             // and nothing happens.
             _tabManager?.OnDpiChanged(e.DeviceDpiNew);
         }
+#endif
 
         protected override void OnShown(EventArgs e)
         {
@@ -259,7 +261,7 @@ namespace Project_Veldevex
                 {
                     foreach (var entry in session.Tabs)
                     {
-                        _tabManager.CreateNewTab(entry.Title ?? "New Tab", entry.Url, skipNavigation: false);
+                        _tabManager.CreateNewTab(entry.Title ?? "New Tab", entry.Url, isSettingsTab: false);
                     }
                     // Guards against a saved index that is -1 or beyond the restored tab list.
                     if (session.ActiveIndex >= 0 && session.ActiveIndex < _tabManager.Tabs.Count)
@@ -276,7 +278,7 @@ namespace Project_Veldevex
             // starts with no tabs.
             if (!openedPreviousSession)
             {
-                _tabManager.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, skipNavigation: false);
+                _tabManager.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
             }
 
             _tabStrip.UpdateLayout();
@@ -1244,7 +1246,7 @@ namespace Project_Veldevex
             switch (action)
             {
                 case HotkeyActionNewTab:
-                    _tabManager?.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, skipNavigation: false);
+                    _tabManager?.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
                     break;
                 case HotkeyActionBack: GoBack(); break;
                 case HotkeyActionForward: GoForward(); break;
@@ -1483,7 +1485,7 @@ namespace Project_Veldevex
                     return;
                 }
                 _showPrivacyRefreshWarning = false;
-                // skipNavigation is true because the content comes from NavigateToString below,
+                // isSettingsTab is true, and the content comes from NavigateToString below,
                 // not from a URL.
                 var tab = _tabManager.CreateNewTab(HotkeyActionSettings, null, true);
                 string localPath = Path.Combine(Application.StartupPath, "Screenshot_2026-08-22_041931-removebg-preview.png");
@@ -1867,12 +1869,16 @@ namespace Project_Veldevex
 
             addressBar = new ToolStripTextBox
             {
+                AutoSize = false,
                 Size = new Size(400, 30),
                 BackColor = isDark ? Color.FromArgb(62, 62, 62) : Color.FromArgb(220, 220, 220),
                 ForeColor = isDark ? Color.White : Color.Black,
                 BorderStyle = BorderStyle.FixedSingle,
                 Font = new Font(FontNameSegoeUI, 9f, FontStyle.Regular, GraphicsUnit.Point)
             };
+            // Mono lays toolbar items out by the hosted control's preferred size, which is 0 wide
+            // for a text box; a minimum size keeps the 400 px there too.
+            addressBar.Control.MinimumSize = addressBar.Size;
             toolbar.Items.Add(addressBar);
 
             var goButton = CreateFluentButton("Go", "Navigate to URL");

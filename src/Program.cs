@@ -53,7 +53,7 @@ namespace Project_Veldevex
             };
             // ---- END CRASH HANDLING ----
 
-            if (Environment.OSVersion.Version.Major >= 6)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
             {
                 // Must be set before any window is created; its return value is ignored, so a
                 // failure goes unnoticed.

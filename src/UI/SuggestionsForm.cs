@@ -188,6 +188,7 @@ namespace Project_Veldevex.UI
             _descFont = new Font("Segoe UI", 9F * _scaleFactor);
         }
 
+#if WINDOWS
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
@@ -202,6 +203,7 @@ namespace Project_Veldevex.UI
             UpdateSuggestionsList();
             PositionBelowAddressBar();
         }
+#endif
         #region Hardcoded icons
         private static Bitmap CreatePinIcon()
         {
