@@ -17,6 +17,7 @@ namespace Project_Veldevex
             _nameBox.Dock = DockStyle.Top;
             panel.Controls.Add(_nameBox);
             AddContent(panel);
+            ActiveControl = _nameBox;
             AddButton("Cancel", DialogResult.Cancel);
             AddButton("OK", DialogResult.OK);
             ApplyFluentStyling(darkMode);
