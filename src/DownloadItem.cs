@@ -37,6 +37,7 @@ namespace Project_Veldevex
         public string ContentType { get; set; }
         public string Status { get; set; } = DownloadStatus.Starting;
         public CoreWebView2DownloadInterruptReason InterruptReason { get; set; }
+        [System.Xml.Serialization.XmlIgnore]
         public CoreWebView2DownloadOperation DownloadOperation { get; set; }
 
         public double AverageSpeed

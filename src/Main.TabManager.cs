@@ -139,6 +139,7 @@ namespace Project_Veldevex
 
         private void OnNewTabRequested(object sender, EventArgs e)
         {
+            CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl);
         }
 
         public void RemoveTab(WebView2Tab tab)

@@ -186,6 +186,7 @@ namespace Project_Veldevex
 
             // The global hook is installed during construction, so hotkeys work before any tab
             // exists. ExecuteHotkeyAction uses null-conditionals on _tabManager for that reason.
+            _keyboardHook = GlobalKeyboardHook.Instance;
             GlobalKeyboardHook.Instance.KeyPressed += OnGlobalKeyPressed;
             GlobalKeyboardHook.Instance.Hook();
 
@@ -248,6 +249,7 @@ namespace Project_Veldevex
             _tabManager.NavigationCompleted += OnTabNavigationCompleted;
             _tabManager.SourceChanged += OnTabSourceChanged;
             _tabManager.DownloadStarting += OnDownloadStarting;
+            _tabManager.TabRemoved += OnSettingsTabRemoved;
 
 
             bool openedPreviousSession = false;

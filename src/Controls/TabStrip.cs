@@ -71,6 +71,8 @@ namespace Project_Veldevex.Controls
 
             Controls.Add(_tabsContainer);
             Controls.Add(_newTabButton);
+            // The container fills the strip, so the button must sit above it to be seen.
+            _newTabButton.BringToFront();
 
             _autoScrollTimer = new Timer { Interval = 50 };
             _autoScrollTimer.Tick += AutoScrollTimer_Tick;
