@@ -2148,14 +2148,14 @@ namespace Project_Veldevex
                 }
             }
 
-            // The session is saved with the settings tab included. InitializeAsync restores every
-            // saved tab by its title and URL.
+            // SessionManager leaves the settings tab out, so the active index counts the other tabs
+            // only. InitializeAsync restores every saved tab by its title and URL.
             if (AppSettings.OpenPreviousTabs)
             {
                 var tabs = _tabManager.Tabs.ToList();
                 // IndexOf returns -1 when there is no current tab, and InitializeAsync then skips
                 // selecting an active tab.
-                int activeIndex = tabs.IndexOf(_tabManager.CurrentTab);
+                int activeIndex = tabs.Where(t => !t.IsSettingsTab).ToList().IndexOf(_tabManager.CurrentTab);
                 SessionManager.SaveSession(tabs, activeIndex);
             }
             else

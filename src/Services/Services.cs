@@ -608,7 +608,7 @@ namespace Project_Veldevex.Services
                     // Throws on a relative or malformed URL, and the outer catch turns that into
                     // the default icon.
                     Uri uri = new Uri(pageUrl);
-                    faviconUrl = $"{uri.Scheme}://{uri.Host}/favicon.ico";
+                    faviconUrl = $"{uri.Scheme}://{uri.Authority}/favicon.ico";
                 }
                 // The cache is checked only after the icon URL is known, so a page-declared icon
                 // and the /favicon.ico guess are cached separately.

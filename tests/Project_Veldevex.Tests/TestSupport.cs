@@ -95,6 +95,7 @@ namespace Project_Veldevex.Tests
     public sealed class PageServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        private static readonly byte[] RedIcon = MakeRedIcon();
         public string Root { get; }
 
         public PageServer()
@@ -130,6 +131,11 @@ namespace Project_Veldevex.Tests
                     response.ContentType = "application/octet-stream";
                     response.AddHeader("Content-Disposition", "attachment; filename=\"" + path + "\"");
                 }
+                else if (path == "favicon.ico")
+                {
+                    response.ContentType = "image/png";
+                    body = RedIcon;
+                }
                 else if (path == "missing")
                 {
                     response.StatusCode = 404;
@@ -147,6 +153,17 @@ namespace Project_Veldevex.Tests
                     response.Close();
                 }
                 catch { }
+            }
+        }
+
+        private static byte[] MakeRedIcon()
+        {
+            using (var bitmap = new System.Drawing.Bitmap(16, 16))
+            using (var stream = new System.IO.MemoryStream())
+            {
+                using (var g = System.Drawing.Graphics.FromImage(bitmap)) g.Clear(System.Drawing.Color.Red);
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return stream.ToArray();
             }
         }
 
