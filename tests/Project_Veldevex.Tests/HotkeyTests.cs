@@ -13,11 +13,18 @@ namespace Project_Veldevex.Tests
     {
         private static bool Hooked => Reflect.Get<bool>(GlobalKeyboardHook.Instance, "_hooked");
 
-        private static void Capture(Keys key) => Ui.Answer(nameof(KeyCaptureForm), DialogResult.OK, dialog =>
+        /// <summary>Answers the next capture dialog with the key; the result tells when it is done.</summary>
+        private static Func<bool> Capture(Keys key)
         {
-            Assert.False(Hooked);
-            typeof(KeyCaptureForm).GetProperty("CapturedKey").SetValue(dialog, key);
-        });
+            bool answered = false;
+            Ui.Answer(nameof(KeyCaptureForm), DialogResult.OK, dialog =>
+            {
+                Assert.False(Hooked);
+                typeof(KeyCaptureForm).GetProperty("CapturedKey").SetValue(dialog, key);
+                answered = true;
+            });
+            return () => answered && Hooked && !Application.OpenForms.OfType<KeyCaptureForm>().Any();
+        }
 
         [Fact]
         public void CapturedHotkey_IsSavedAndRunsItsActionFromTheHook() => Ui.Run(async () =>
@@ -42,6 +49,48 @@ namespace Project_Veldevex.Tests
                 Assert.Equal(Keys.None, MainForm.HotkeyConfig.GetKey("About"));
             }
             finally { Browser.Close(form); }
+        });
+
+        [Fact]
+        public void HotkeyRules_ModifierAndKeyPartsFirstActionWinsAndFileRoundTrip() => Ui.Run(async () =>
+        {
+            var form = await Browser.StartAsync();
+            try
+            {
+                var page = (await SettingsPageTests.OpenSettingsAsync(form)).WebView.CoreWebView2;
+                async Task CaptureAsync(string part, Keys key)
+                {
+                    var done = Capture(key);
+                    page.PostMessageFromPage("CAPTURE_HOTKEY:Back|" + part);
+                    await Ui.Until(done);
+                }
+
+                await CaptureAsync("key", Keys.F5);
+                Assert.Equal(Keys.F5, MainForm.HotkeyConfig.GetKey("Back"));
+                await CaptureAsync("modifier", Keys.Control);
+                Assert.Equal(Keys.Control | Keys.F5, MainForm.HotkeyConfig.GetKey("Back"));
+                await CaptureAsync("modifier", Keys.Control | Keys.Shift);
+                await CaptureAsync("key", Keys.ControlKey);
+                Assert.Equal(Keys.Control | Keys.F5, MainForm.HotkeyConfig.GetKey("Back"));
+                await CaptureAsync("key", Keys.Shift | Keys.F6);
+                Assert.Equal(Keys.Control | Keys.F6, MainForm.HotkeyConfig.GetKey("Back"));
+                MainForm.HotkeyConfig.Load();
+                Assert.Equal(Keys.Control | Keys.F6, MainForm.HotkeyConfig.GetKey("Back"));
+
+                MainForm.HotkeyConfig.SetKey("About", Keys.F8);
+                MainForm.HotkeyConfig.SetKey("Support", Keys.F8);
+                Ui.Answer(nameof(SupportForm), DialogResult.Cancel);
+                var keyDown = Message.Create(IntPtr.Zero, 0x100, (IntPtr)(int)Keys.F8, IntPtr.Zero);
+                GlobalKeyboardHook.Instance.PreFilterMessage(ref keyDown);
+                await Ui.Until(() => Application.OpenForms.OfType<SupportForm>().Any());
+                Assert.Empty(Application.OpenForms.OfType<AboutForm>());
+                await Ui.Until(() => !Application.OpenForms.OfType<SupportForm>().Any());
+            }
+            finally
+            {
+                foreach (var action in new[] { "Back", "About", "Support" }) MainForm.HotkeyConfig.SetKey(action, Keys.None);
+                Browser.Close(form);
+            }
         });
     }
 }
