@@ -149,7 +149,13 @@ namespace Project_Veldevex.Tests
                 response.ContentLength64 = body.Length;
                 try
                 {
-                    await response.OutputStream.WriteAsync(body, 0, body.Length);
+                    // A "slow" file trickles out for a few seconds, so its download stays in progress.
+                    int chunk = path.StartsWith("slow") ? 1000 : body.Length;
+                    for (int sent = 0; sent < body.Length; sent += chunk)
+                    {
+                        await response.OutputStream.WriteAsync(body, sent, Math.Min(chunk, body.Length - sent));
+                        if (chunk < body.Length) await Task.Delay(20);
+                    }
                     response.Close();
                 }
                 catch { }

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Project_Veldevex.Services;
+using Xunit;
+
+namespace Project_Veldevex.Tests
+{
+    public class ClosingTests
+    {
+        private static string DataFile(string name) =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", name);
+
+        [Fact]
+        public void Closing_AsksWithSeveralTabs_CancelKeeps_OkSavesTheSessionForNextStart() => Ui.Run(async () =>
+        {
+            using (var server = new PageServer())
+            {
+                var form = await Browser.StartAsync();
+                MainForm next = null;
+                try
+                {
+                    await Browser.LoadAsync(form, server.Root + "kept1");
+                    await SettingsPageTests.OpenSettingsAsync(form);
+                    Browser.Tabs(form).CreateNewTab("New Tab", server.Root + "kept2");
+                    await Ui.Until(() => Browser.Current(form).WebView.Source?.ToString() == server.Root + "kept2");
+                    Assert.Same(Browser.Tabs(form).Tabs[2], Browser.Current(form));
+
+                    Ui.Answer(nameof(CloseConfirmationForm), DialogResult.Cancel, d =>
+                    {
+                        Assert.Contains("2 tabs", Reflect.Get<Label>(d, "MessageLabel").Text);
+                        Assert.True(Reflect.Get<CheckBox>(d, "_askCheckBox").Checked);
+                        Assert.False(Reflect.Get<CheckBox>(d, "_reopenCheckBox").Checked);
+                    });
+                    form.Close();
+                    Assert.False(form.IsDisposed);
+                    Assert.True(form.Visible);
+
+                    Ui.Answer(nameof(CloseConfirmationForm), DialogResult.OK, d => Reflect.Get<CheckBox>(d, "_reopenCheckBox").Checked = true);
+                    form.Close();
+                    Assert.True(AppSettings.OpenPreviousTabs);
+                    Assert.False(File.Exists(DataFile("cleanexit.flag")));
+
+                    next = await Browser.StartAsync();
+                    var tabs = Browser.Tabs(next).Tabs;
+                    Assert.Equal(new[] { server.Root + "kept1", server.Root + "kept2" }, tabs.Select(t => t.Url));
+                    Assert.Same(tabs[1], Browser.Current(next));
+                    Assert.False(File.Exists(DataFile("session.xml")));
+                }
+                finally
+                {
+                    AppSettings.OpenPreviousTabs = false;
+                    if (!form.IsDisposed) Browser.Close(form);
+                    if (next != null) Browser.Close(next);
+                }
+            }
+        });
+
+        [Fact]
+        public void Closing_StopsDownloadsAndClearsTheCacheWhenAsked() => Ui.Run(async () =>
+        {
+            using (var server = new PageServer())
+            {
+                var form = await Browser.StartAsync();
+                var service = Reflect.Get<DownloadService>(form, "_downloadService");
+                await Browser.LoadAsync(form, server.Root + "cachedpage");
+                string cache = Path.Combine(BrowserEnvironment.Instance.UserDataFolder, "Cache");
+                Assert.NotEmpty(Directory.GetFiles(cache));
+                string name = "slow" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".bin";
+                form.Navigate(server.Root + name);
+                await Ui.Until(() => service.GetDownloads().Any(d => d.FileName == name && d.ReceivedBytes > 0));
+                AppSettings.ClearCacheOnExit = true;
+                try
+                {
+                    foreach (var manager in Application.OpenForms.OfType<DownloadManagerForm>().ToList()) manager.Close();
+                    Browser.Close(form);
+                    Assert.Equal("Stopped", new DownloadManager().GetDownloads().Single(d => d.FileName == name).Status);
+                    await Ui.Until(() => Directory.GetFiles(cache).Length == 0);
+                }
+                finally { AppSettings.ClearCacheOnExit = false; }
+            }
+        });
+
+        [Fact]
+        public void StartAfterACrash_WipesTheEngineCache()
+        {
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Project_Veldevex", "WebView2Cache");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "left-over"), "x");
+            File.WriteAllText(DataFile("cleanexit.flag"), "running");
+            AppSettings.CheckAndClearCacheIfDirty();
+            Assert.False(File.Exists(Path.Combine(cache, "left-over")));
+            Assert.Equal("running", File.ReadAllText(DataFile("cleanexit.flag")));
+
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "kept"), "x");
+            AppSettings.MarkCleanExit();
+            AppSettings.CheckAndClearCacheIfDirty();
+            Assert.True(File.Exists(Path.Combine(cache, "kept")));
+        }
+    }
+}
