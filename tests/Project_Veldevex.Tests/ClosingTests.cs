@@ -24,13 +24,16 @@ namespace Project_Veldevex.Tests
                 {
                     await Browser.LoadAsync(form, server.Root + "kept1");
                     await SettingsPageTests.OpenSettingsAsync(form);
-                    Browser.Tabs(form).CreateNewTab("New Tab", server.Root + "kept2");
-                    await Ui.Until(() => Browser.Current(form).WebView.Source?.ToString() == server.Root + "kept2");
-                    Assert.Same(Browser.Tabs(form).Tabs[2], Browser.Current(form));
+                    foreach (var page in new[] { "kept2", "kept3" })
+                    {
+                        Browser.Tabs(form).CreateNewTab("New Tab", server.Root + page);
+                        await Ui.Until(() => Browser.Current(form).WebView.Source?.ToString() == server.Root + page);
+                    }
+                    Browser.Tabs(form).SelectTab(Browser.Tabs(form).Tabs[2]);
 
                     Ui.Answer(nameof(CloseConfirmationForm), DialogResult.Cancel, d =>
                     {
-                        Assert.Contains("2 tabs", Reflect.Get<Label>(d, "MessageLabel").Text);
+                        Assert.Contains("3 tabs", Reflect.Get<Label>(d, "MessageLabel").Text);
                         Assert.True(Reflect.Get<CheckBox>(d, "_askCheckBox").Checked);
                         Assert.False(Reflect.Get<CheckBox>(d, "_reopenCheckBox").Checked);
                     });
@@ -45,7 +48,7 @@ namespace Project_Veldevex.Tests
 
                     next = await Browser.StartAsync();
                     var tabs = Browser.Tabs(next).Tabs;
-                    Assert.Equal(new[] { server.Root + "kept1", server.Root + "kept2" }, tabs.Select(t => t.Url));
+                    Assert.Equal(new[] { "kept1", "kept2", "kept3" }.Select(p => server.Root + p), tabs.Select(t => t.Url));
                     Assert.Same(tabs[1], Browser.Current(next));
                     Assert.False(File.Exists(DataFile("session.xml")));
                 }
