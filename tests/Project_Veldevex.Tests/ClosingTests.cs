@@ -48,7 +48,7 @@ namespace Project_Veldevex.Tests
 
                     next = await Browser.StartAsync();
                     var tabs = Browser.Tabs(next).Tabs;
-                    Assert.Equal(new[] { "kept1", "kept2", "kept3" }.Select(p => server.Root + p), tabs.Select(t => t.Url));
+                    await Ui.Until(() => tabs.Select(t => t.Url).SequenceEqual(new[] { "kept1", "kept2", "kept3" }.Select(p => server.Root + p)));
                     Assert.Same(tabs[1], Browser.Current(next));
                     Assert.False(File.Exists(DataFile("session.xml")));
                 }

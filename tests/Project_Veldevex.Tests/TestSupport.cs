@@ -151,12 +151,13 @@ namespace Project_Veldevex.Tests
                 {
                     // A "slow" file trickles out for a few seconds, so its download stays in progress.
                     int chunk = path.StartsWith("slow") ? 1000 : body.Length;
+                    if (path.StartsWith("broken")) body = new byte[body.Length / 2];
                     for (int sent = 0; sent < body.Length; sent += chunk)
                     {
                         await response.OutputStream.WriteAsync(body, sent, Math.Min(chunk, body.Length - sent));
                         if (chunk < body.Length) await Task.Delay(20);
                     }
-                    response.Close();
+                    if (path.StartsWith("broken")) response.Abort(); else response.Close();
                 }
                 catch { }
             }
