@@ -89,6 +89,7 @@ namespace Project_Veldevex.Tests
         [Fact]
         public void StartAfterACrash_WipesTheEngineCache()
         {
+            AppSettings.CreateDefaultUrlConfig();
             string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Project_Veldevex", "WebView2Cache");
             Directory.CreateDirectory(cache);
             File.WriteAllText(Path.Combine(cache, "left-over"), "x");

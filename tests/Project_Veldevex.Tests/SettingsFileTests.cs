@@ -41,10 +41,10 @@ namespace Project_Veldevex.Tests
         [Fact]
         public void BrowserXml_UnknownEngineFallsBackToBing()
         {
-            string original = File.ReadAllText(DataFile("browser.xml"));
+            Assert.NotNull(BrowserConfig.SearchEngineName);
             try
             {
-                File.WriteAllText(DataFile("browser.xml"), original.Replace(">Bing<", ">Altavista<"));
+                File.WriteAllText(DataFile("browser.xml"), "<BrowserSettingsData><SearchEngineName>Altavista</SearchEngineName></BrowserSettingsData>");
                 Reflect.Call(typeof(BrowserConfig), "Load");
                 Assert.Equal("Altavista", BrowserConfig.SearchEngineName);
                 Assert.Equal("https://www.bing.com/", BrowserConfig.CurrentEngine.HomeUrl);
@@ -54,7 +54,7 @@ namespace Project_Veldevex.Tests
             }
             finally
             {
-                File.WriteAllText(DataFile("browser.xml"), original);
+                File.Delete(DataFile("browser.xml"));
                 Reflect.Call(typeof(BrowserConfig), "Load");
             }
         }
