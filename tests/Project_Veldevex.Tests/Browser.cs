@@ -22,6 +22,10 @@ namespace Project_Veldevex.Tests
             return form;
         }
 
+        /// <summary>A file in the browser's settings folder, ApplicationData/Project_Veldevex.</summary>
+        public static string DataFile(string name) =>
+            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", name);
+
         public static TabManager Tabs(MainForm form) => Reflect.Get<TabManager>(form, "_tabManager");
 
         public static WebView2Tab Current(MainForm form) => Tabs(form).CurrentTab;

@@ -12,9 +12,6 @@ namespace Project_Veldevex.Tests
 {
     public class BrowserJobTests
     {
-        private static string DataFile(string name) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", name);
-
         [Fact]
         public void Home_YesGoesToTheHomeUrl_NoStays() => Ui.Run(async () =>
         {
@@ -52,12 +49,12 @@ namespace Project_Veldevex.Tests
                     var star = Browser.Button(form, "☆");
                     star.PerformClick();
                     Assert.Equal("★", star.Text);
-                    Assert.Contains(url, File.ReadAllText(DataFile("bookmarks.xml")));
+                    Assert.Contains(url, File.ReadAllText(Browser.DataFile("bookmarks.xml")));
                     Assert.Contains(new BookmarkService().GetBookmarks(), b => b.Url == url && b.Title == "Page mark");
 
                     star.PerformClick();
                     Assert.Equal("☆", star.Text);
-                    Assert.DoesNotContain(url, File.ReadAllText(DataFile("bookmarks.xml")));
+                    Assert.DoesNotContain(url, File.ReadAllText(Browser.DataFile("bookmarks.xml")));
                 }
                 finally { Browser.Close(form); }
             }
@@ -77,7 +74,7 @@ namespace Project_Veldevex.Tests
                 string folder = null;
                 Ui.Answer(nameof(SupportForm), DialogResult.Cancel, d => folder = d.Controls.OfType<TextBox>().Single().Text);
                 Browser.Button(form, "❓").PerformClick();
-                Assert.Equal(Path.GetDirectoryName(DataFile("x")), folder);
+                Assert.Equal(Path.GetDirectoryName(Browser.DataFile("x")), folder);
                 Assert.Empty(Application.OpenForms.OfType<DialogForm>());
             }
             finally { Browser.Close(form); }
@@ -117,7 +114,7 @@ namespace Project_Veldevex.Tests
                 Assert.Equal(dark ? Color.FromArgb(255, 255, 255) : Color.FromArgb(45, 45, 45), Reflect.Get<ToolStrip>(form, "_toolbar").BackColor);
                 Assert.All(Browser.Tabs(form).Tabs, t => Assert.Equal(dark ? CoreWebView2PreferredColorScheme.Light : CoreWebView2PreferredColorScheme.Dark,
                     t.WebView.CoreWebView2.Profile.PreferredColorScheme));
-                Assert.Contains("DarkModeEnabled=" + !dark, File.ReadAllText(DataFile("appsettings.txt")));
+                Assert.Contains("DarkModeEnabled=" + !dark, File.ReadAllText(Browser.DataFile("appsettings.txt")));
                 Assert.Equal(!dark, new ThemeService().IsDarkMode);
             }
             finally
@@ -131,7 +128,7 @@ namespace Project_Veldevex.Tests
         public void CrashLog_RecordsTheExceptionInCrashLog()
         {
             Reflect.Call(typeof(MainForm).Assembly.GetType("Project_Veldevex.Program"), "LogError", "Application.ThreadException", new InvalidOperationException("boom"));
-            Assert.Contains("[Application.ThreadException] InvalidOperationException: boom", File.ReadAllText(DataFile("crash.log")));
+            Assert.Contains("[Application.ThreadException] InvalidOperationException: boom", File.ReadAllText(Browser.DataFile("crash.log")));
         }
     }
 }

@@ -10,9 +10,6 @@ namespace Project_Veldevex.Tests
 {
     public class ClosingTests
     {
-        private static string DataFile(string name) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", name);
-
         [Fact]
         public void Closing_AsksWithSeveralTabs_CancelKeeps_OkSavesTheSessionForNextStart() => Ui.Run(async () =>
         {
@@ -44,13 +41,13 @@ namespace Project_Veldevex.Tests
                     Ui.Answer(nameof(CloseConfirmationForm), DialogResult.OK, d => Reflect.Get<CheckBox>(d, "_reopenCheckBox").Checked = true);
                     form.Close();
                     Assert.True(AppSettings.OpenPreviousTabs);
-                    Assert.False(File.Exists(DataFile("cleanexit.flag")));
+                    Assert.False(File.Exists(Browser.DataFile("cleanexit.flag")));
 
                     next = await Browser.StartAsync();
                     var tabs = Browser.Tabs(next).Tabs;
                     await Ui.Until(() => tabs.Select(t => t.Url).SequenceEqual(new[] { "kept1", "kept2", "kept3" }.Select(p => server.Root + p)));
                     Assert.Same(tabs[1], Browser.Current(next));
-                    Assert.False(File.Exists(DataFile("session.xml")));
+                    Assert.False(File.Exists(Browser.DataFile("session.xml")));
                 }
                 finally
                 {
@@ -93,10 +90,10 @@ namespace Project_Veldevex.Tests
             string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Project_Veldevex", "WebView2Cache");
             Directory.CreateDirectory(cache);
             File.WriteAllText(Path.Combine(cache, "left-over"), "x");
-            File.WriteAllText(DataFile("cleanexit.flag"), "running");
+            File.WriteAllText(Browser.DataFile("cleanexit.flag"), "running");
             AppSettings.CheckAndClearCacheIfDirty();
             Assert.False(File.Exists(Path.Combine(cache, "left-over")));
-            Assert.Equal("running", File.ReadAllText(DataFile("cleanexit.flag")));
+            Assert.Equal("running", File.ReadAllText(Browser.DataFile("cleanexit.flag")));
 
             Directory.CreateDirectory(cache);
             File.WriteAllText(Path.Combine(cache, "kept"), "x");

@@ -27,7 +27,7 @@ namespace Project_Veldevex.Tests
 
                     Assert.Equal(200000, new FileInfo(Path.Combine(AppSettings.DownloadPath, name + " (1).bin")).Length);
                     Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is DownloadManagerForm);
-                    string history = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", "downloads.xml"));
+                    string history = File.ReadAllText(Browser.DataFile("downloads.xml"));
                     Assert.Contains(name + " (1).bin", history);
                 }
                 finally

@@ -37,7 +37,7 @@ namespace Project_Veldevex.Tests
                 string update = await SettingsPageTests.AskAsync(page, "CAPTURE_HOTKEY:About|key", "HOTKEY_UPDATED:");
                 Assert.Contains("\"key\":\"F9\"", update);
                 Assert.True(Hooked);
-                Assert.Contains("F9", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", "hotkeys.xml")));
+                Assert.Contains("F9", File.ReadAllText(Browser.DataFile("hotkeys.xml")));
 
                 Ui.Answer(nameof(AboutForm), DialogResult.OK);
                 var keyDown = Message.Create(IntPtr.Zero, 0x100, (IntPtr)(int)Keys.F9, IntPtr.Zero);

@@ -6,12 +6,9 @@ namespace Project_Veldevex.Tests
 {
     public class SettingsFileTests
     {
-        private static string DataFile(string name) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", name);
-
         private static string UrlSetting(string key, string value)
         {
-            File.WriteAllText(DataFile("urls.xml"), $"<UrlSettings><{key}>{value}</{key}></UrlSettings>");
+            File.WriteAllText(Browser.DataFile("urls.xml"), $"<UrlSettings><{key}>{value}</{key}></UrlSettings>");
             return (string)Reflect.Call(typeof(AppSettings), "LoadUrlSettingOrDefault", key, "fallback");
         }
 
@@ -19,7 +16,7 @@ namespace Project_Veldevex.Tests
         public void UrlsXml_PlaceholdersAndUntrustedHostsAreNotUsed()
         {
             AppSettings.CreateDefaultUrlConfig();
-            string original = File.ReadAllText(DataFile("urls.xml"));
+            string original = File.ReadAllText(Browser.DataFile("urls.xml"));
             try
             {
                 Assert.Equal("https://gist.githubusercontent.com/u/g/raw/c/version.json",
@@ -35,7 +32,7 @@ namespace Project_Veldevex.Tests
                 Assert.False(Trusted("https://github.com.evil.test/x"));
                 Assert.False(Trusted("https://notgithub.com/x"));
             }
-            finally { File.WriteAllText(DataFile("urls.xml"), original); }
+            finally { File.WriteAllText(Browser.DataFile("urls.xml"), original); }
         }
 
         [Fact]
@@ -44,17 +41,17 @@ namespace Project_Veldevex.Tests
             Assert.NotNull(BrowserConfig.SearchEngineName);
             try
             {
-                File.WriteAllText(DataFile("browser.xml"), "<BrowserSettingsData><SearchEngineName>Altavista</SearchEngineName></BrowserSettingsData>");
+                File.WriteAllText(Browser.DataFile("browser.xml"), "<BrowserSettingsData><SearchEngineName>Altavista</SearchEngineName></BrowserSettingsData>");
                 Reflect.Call(typeof(BrowserConfig), "Load");
                 Assert.Equal("Altavista", BrowserConfig.SearchEngineName);
                 Assert.Equal("https://www.bing.com/", BrowserConfig.CurrentEngine.HomeUrl);
-                File.WriteAllText(DataFile("browser.xml"), "<broken");
+                File.WriteAllText(Browser.DataFile("browser.xml"), "<broken");
                 Reflect.Call(typeof(BrowserConfig), "Load");
                 Assert.Equal("Bing", BrowserConfig.SearchEngineName);
             }
             finally
             {
-                File.Delete(DataFile("browser.xml"));
+                File.Delete(Browser.DataFile("browser.xml"));
                 Reflect.Call(typeof(BrowserConfig), "Load");
             }
         }

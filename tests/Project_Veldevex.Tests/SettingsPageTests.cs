@@ -69,8 +69,7 @@ namespace Project_Veldevex.Tests
                 page.PostMessageFromPage("TOGGLE_OPEN_PREVIOUS_TABS:true");
                 Assert.Equal("CLOSE_SETTINGS:false,true", await AskAsync(page, "GET_CLOSE_SETTINGS", "CLOSE_SETTINGS:"));
                 Assert.Equal("GPU_STATUS:off", await AskAsync(page, "TOGGLE_GPU_RENDERING:false", "GPU_STATUS:"));
-                Assert.Contains("<UseGpuRendering>false</UseGpuRendering>", File.ReadAllText(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", "settings.xml")));
+                Assert.Contains("<UseGpuRendering>false</UseGpuRendering>", File.ReadAllText(Browser.DataFile("settings.xml")));
 
                 // The GPU choice reaches the engine at the next start.
                 var instance = typeof(BrowserEnvironment).GetProperty("Instance");

@@ -8,9 +8,6 @@ namespace Project_Veldevex.Tests
 {
     public class StartTests
     {
-        private static readonly string SettingsFolder =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex");
-
         [Fact]
         public void Start_WritesSettingsAndOpensOneTabAtTheEngineHome() => Ui.Run(async () =>
         {
@@ -18,7 +15,7 @@ namespace Project_Veldevex.Tests
             try
             {
                 foreach (var file in new[] { "settings.xml", "privacy.xml", "cache.xml", "urls.xml", "browser.xml", "cleanexit.flag" })
-                    Assert.True(File.Exists(Path.Combine(SettingsFolder, file)), file);
+                    Assert.True(File.Exists(Browser.DataFile(file)), file);
                 Assert.True(form.Visible);
                 Assert.NotNull(BrowserEnvironment.Instance);
                 Assert.Single(Browser.Tabs(form).Tabs);

@@ -10,9 +10,6 @@ namespace Project_Veldevex.Tests
 {
     public class UpdateTests
     {
-        private static readonly string UpdaterLog =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Project_Veldevex", "updater.log");
-
         [Fact]
         public void Updater_ReplacesTheBrowserFilesDeletesTheZipAndRestartsTheBrowser()
         {
@@ -43,7 +40,7 @@ namespace Project_Veldevex.Tests
         public void Updater_LogsABadCallToUpdaterLog()
         {
             Assert.Equal(1, Updater.Program.Main(new[] { "browser.exe" }));
-            Assert.Contains("[BrowserUpdater] ArgumentException", File.ReadAllText(UpdaterLog));
+            Assert.Contains("[BrowserUpdater] ArgumentException", File.ReadAllText(Browser.DataFile("updater.log")));
         }
 
         [Fact]
