@@ -65,6 +65,7 @@ namespace Project_Veldevex
             _treeView.ItemDrag += TreeView_ItemDrag;
             _treeView.DragEnter += TreeView_DragEnter;
             _treeView.DragDrop += TreeView_DragDrop;
+            _treeView.DragLeave += TreeView_DragLeave;
 
             ApplyTheme();
             LoadBookmarks();
