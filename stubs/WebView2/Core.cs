@@ -20,23 +20,10 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2PreferredColorScheme { Auto, Light, Dark }
     public enum CoreWebView2FaviconImageFormat { Png, Jpeg }
     public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
-    public enum CoreWebView2DownloadInterruptReason
-    {
-        None, FileFailed, FileAccessDenied, FileNoSpace, FileNameTooLong, FileTooLarge, FileMalicious,
-        FileTransientError, FileBlockedByPolicy, FileSecurityCheckFailed, FileTooShort, FileHashMismatch,
-        NetworkFailed, NetworkTimeout, NetworkDisconnected, NetworkServerDown, NetworkInvalidRequest,
-        ServerFailed, ServerNoRange, ServerBadContent, ServerUnauthorized, ServerCertificateProblem,
-        ServerForbidden, ServerUnexpectedResponse, ServerContentLengthMismatch, ServerCrossOriginRedirect,
-        UserCanceled, UserShutdown, UserPaused, DownloadProcessCrashed
-    }
+    public enum CoreWebView2DownloadInterruptReason { None, NetworkFailed = 12, UserCanceled = 26 }
 
     [Flags]
-    public enum CoreWebView2BrowsingDataKinds
-    {
-        FileSystems = 1, IndexedDb = 2, LocalStorage = 4, WebSql = 8, CacheStorage = 16, AllDomStorage = 32,
-        Cookies = 64, AllSite = 128, DiskCache = 256, DownloadHistory = 512, GeneralAutofill = 1024,
-        PasswordAutosave = 2048, BrowsingHistory = 4096, Settings = 8192, AllProfile = 16384, ServiceWorkers = 32768
-    }
+    public enum CoreWebView2BrowsingDataKinds { DiskCache = 256 }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -108,18 +95,12 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal CoreWebView2NavigationStartingEventArgs(string uri) => Uri = uri;
         public string Uri { get; }
-        public bool Cancel { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool success, int status)
-        {
-            IsSuccess = success;
-            HttpStatusCode = status;
-        }
+        internal CoreWebView2NavigationCompletedEventArgs(bool success) => IsSuccess = success;
         public bool IsSuccess { get; }
-        public int HttpStatusCode { get; }
     }
 
     public class CoreWebView2SourceChangedEventArgs : EventArgs
@@ -144,7 +125,6 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2DownloadOperation DownloadOperation { get; }
         public string ResultFilePath { get; set; }
         public bool Handled { get; set; }
-        public bool Cancel { get; set; }
     }
 
     public class CoreWebView2DownloadOperation
@@ -271,10 +251,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private async Task LoadAsync(string uri, string html, int historyIndex, CancellationToken token)
         {
-            var starting = new CoreWebView2NavigationStartingEventArgs(uri);
-            NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
-            int status = 200;
+            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(uri));
             try
             {
                 string finalUri = uri;
@@ -288,17 +265,16 @@ namespace Microsoft.Web.WebView2.Core
                     else
                     {
                         var response = await Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, target), HttpCompletionOption.ResponseHeadersRead, token);
-                        status = (int)response.StatusCode;
                         if (IsDownload(response))
                         {
                             StartDownload(response, uri);
-                            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, status));
+                            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
                             return;
                         }
                         using (response)
                         {
                             if (!response.IsSuccessStatusCode)
-                                throw new HttpRequestException($"{status} {response.ReasonPhrase}");
+                                throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}");
                             html = await response.Content.ReadAsStringAsync();
                             finalUri = response.RequestMessage.RequestUri.AbsoluteUri;
                         }
@@ -306,14 +282,14 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 token.ThrowIfCancellationRequested();
                 Commit(finalUri, html, historyIndex);
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true, status));
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
             }
             catch (Exception ex)
             {
                 // As the engine does, a failed load (not a stopped one) commits an error page.
                 if (!token.IsCancellationRequested)
                     Commit(uri, "<title>Can't reach this page</title><p>" + WebUtility.HtmlEncode(uri) + "</p><p>" + WebUtility.HtmlEncode(ex.Message) + "</p>", historyIndex);
-                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, status));
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
             }
         }
 
@@ -360,11 +336,6 @@ namespace Microsoft.Web.WebView2.Core
             var operation = new CoreWebView2DownloadOperation(uri, headers.ContentType?.MediaType, headers.ContentLength);
             var args = new CoreWebView2DownloadStartingEventArgs(operation, Path.Combine(folder, name));
             DownloadStarting?.Invoke(this, args);
-            if (args.Cancel)
-            {
-                response.Dispose();
-                return;
-            }
             Directory.CreateDirectory(Path.GetDirectoryName(args.ResultFilePath));
             _ = operation.RunAsync(response, args.ResultFilePath);
         }
