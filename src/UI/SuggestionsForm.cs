@@ -379,6 +379,8 @@ namespace Project_Veldevex.UI
                 {
                     _lastShownTime = DateTime.Now;
                     base.Show();
+                    // Mono shows a form activated whatever ShowWithoutActivation says: give the keyboard back.
+                    _addressBar?.Control?.Focus();
                 }
 
                 SelectFirstValidItem();

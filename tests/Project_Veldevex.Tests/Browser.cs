@@ -45,6 +45,9 @@ namespace Project_Veldevex.Tests
             if (AppSettings.AskBeforeClosingMultipleTabs && Tabs(form).Tabs.Count(t => !t.IsSettingsTab) > 1)
                 Ui.Answer(nameof(CloseConfirmationForm), DialogResult.OK);
             form.Close();
+            // The program ends with its window; the tests' loop goes on, so a pending refresh of the
+            // disposed suggestions pop-up is stopped.
+            Reflect.Get<Timer>(form, "_suggestionsTimer").Stop();
         }
     }
 }

@@ -67,11 +67,14 @@ namespace Project_Veldevex.Tests
                     var requested = new System.Collections.Generic.List<string>();
                     Browser.Current(form).WebView.CoreWebView2.NavigationStarting += (s, e) => requested.Add(e.Uri);
 
-                    Reflect.Get<ToolStripTextBox>(form, "addressBar").Text = "zzqx";
+                    var addressBar = Reflect.Get<ToolStripTextBox>(form, "addressBar");
+                    addressBar.Focus();
+                    addressBar.Text = "zzqx";
                     Reflect.Call(form, "SuggestionsTimer_Tick", null, System.EventArgs.Empty);
                     var suggestions = Reflect.Get<SuggestionsForm>(form, "_suggestionsForm");
                     var items = suggestions.SuggestionsListBox.Items.Cast<object>().ToList();
                     Assert.True(suggestions.Visible);
+                    Assert.True(addressBar.Focused);
                     Assert.Equal(Reflect.Get<HistoryService>(form, "_historyService").GetVisits().Take(5).Select(v => v.Url),
                         items.OfType<VisitEntry>().Select(v => v.Url));
                     Assert.Contains(items, i => IsSearchEntry(i) && Reflect.Get<string>(i, "Title").Contains("zzqx"));
