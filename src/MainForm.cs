@@ -250,6 +250,7 @@ namespace Project_Veldevex
             _tabManager.SourceChanged += OnTabSourceChanged;
             _tabManager.DownloadStarting += OnDownloadStarting;
             _tabManager.TabRemoved += OnSettingsTabRemoved;
+            _tabManager.ApplyTheme();
 
 
             bool openedPreviousSession = false;

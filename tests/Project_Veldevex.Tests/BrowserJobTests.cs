@@ -100,7 +100,7 @@ namespace Project_Veldevex.Tests
         });
 
         [Fact]
-        public void DarkModeToggle_SwitchesWindowPagesAndSettingsAndIsKept() => Ui.Run(async () =>
+        public void DarkModeToggle_SwitchesWindowPagesAndSettingsAndIsKeptAtNextStart() => Ui.Run(async () =>
         {
             var form = await Browser.StartAsync();
             var theme = Reflect.Get<ThemeService>(form, "_themeService");
@@ -116,10 +116,14 @@ namespace Project_Veldevex.Tests
                     t.WebView.CoreWebView2.Profile.PreferredColorScheme));
                 Assert.Contains("DarkModeEnabled=" + !dark, File.ReadAllText(Browser.DataFile("appsettings.txt")));
                 Assert.Equal(!dark, new ThemeService().IsDarkMode);
+
+                Browser.Close(form);
+                form = await Browser.StartAsync();
+                Assert.Equal(dark ? Color.Black : Color.White, Reflect.Get<Label>(Browser.Current(form).TabItem, "_titleLabel").ForeColor);
             }
             finally
             {
-                theme.ToggleDarkMode(dark);
+                Reflect.Get<ThemeService>(form, "_themeService").ToggleDarkMode(dark);
                 Browser.Close(form);
             }
         });
