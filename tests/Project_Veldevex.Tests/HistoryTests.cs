@@ -84,7 +84,7 @@ namespace Project_Veldevex.Tests
                     await Ui.Until(() => requested.Any(u => u.Contains("zzqx")));
                     Assert.False(suggestions.Visible);
 
-                    Reflect.Get<ToolStripTextBox>(form, "addressBar").Text = "git";
+                    addressBar.Text = "git";
                     Reflect.Call(form, "SuggestionsTimer_Tick", null, System.EventArgs.Empty);
                     Assert.Contains(suggestions.SuggestionsListBox.Items.Cast<object>(), i => i.GetType().Name == "SuggestionItem" && Reflect.Get<string>(i, "Url") == "https://www.github.com");
                 }
