@@ -88,7 +88,7 @@ namespace Project_Veldevex
 
                 tab.WebView.CoreWebView2.NavigationStarting += (s, e) =>
                 {
-                    tab.Url = tab.WebView.Source?.ToString();
+                    tab.Url = e.Uri;
                     NavigationStarting?.Invoke(this, tab);
                 };
                 tab.WebView.CoreWebView2.NavigationCompleted += (s, e) =>
@@ -151,9 +151,8 @@ namespace Project_Veldevex
             _tabStrip.RemoveTab(tab.TabItem);
             _contentPanel.Controls.Remove(tab.WebView);
 
-            // The view is disposed only if its core was created; a tab closed before
-            // initialization finished keeps an undisposed control.
-            if (tab.WebView?.CoreWebView2 != null)
+            // The view is disposed also when its core was not created yet.
+            if (tab.WebView != null)
             {
                 try { tab.WebView.Dispose(); } catch { }
             }

@@ -239,9 +239,8 @@ namespace Project_Veldevex
 
         private async Task InitializeAsync()
         {
-            // ConfigureAwait(false) means the rest of this method may run off the UI thread while
-            // it creates tabs and controls.
-            await InitializeWebViewEnvironmentAsync().ConfigureAwait(false);
+            // The rest of this method resumes on the UI thread, which must create tabs and controls.
+            await InitializeWebViewEnvironmentAsync();
 
             _tabManager = new TabManager(_tabStrip, _contentPanel, _themeService, _webViewEnvironment);
             _tabManager.ActiveTabChanged += OnActiveTabChanged;
@@ -353,15 +352,15 @@ namespace Project_Veldevex
             url = url?.Trim();
             if (string.IsNullOrEmpty(url)) return;
 
-            // Text that already parses as an absolute URI is used as is. Note that
-            // "example.com:80" also parses, with "example.com" as its scheme.
-            if (Uri.TryCreate(url, UriKind.Absolute, out _))
+            // Text that already parses as an absolute URI is used as is, unless its "scheme" is a
+            // host, as in "example.com:80" or "localhost:8080": that is a host with a port.
+            if (Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !IsLikelyHostname(absolute.Scheme))
             {
                 cwv.WebView.CoreWebView2.Navigate(url);
                 return;
             }
 
-            if (IsLikelyHostname(url))
+            if (IsLikelyHostname(url) || absolute != null)
             {
                 string withScheme = "https://" + url;
                 if (Uri.TryCreate(withScheme, UriKind.Absolute, out _))
@@ -515,15 +514,14 @@ namespace Project_Veldevex
             {
                 if (tab?.WebView?.CoreWebView2 == null) return false;
                 // Returns true only when an image was decoded. Any failure, including an invalid
-                // image stream, reports false so the caller can retry.
-                using (var stream = await tab.WebView.CoreWebView2.GetFaviconAsync(CoreWebView2FaviconImageFormat.Png))
+                // image stream, reports false so the caller can retry. The stream is left open for
+                // the favicon, which reads from it while it lives.
+                var stream = await tab.WebView.CoreWebView2.GetFaviconAsync(CoreWebView2FaviconImageFormat.Png);
+                if (stream != null)
                 {
-                    if (stream != null)
-                    {
-                        var favicon = System.Drawing.Image.FromStream(stream);
-                        SafeInvoke(() => TabManager.UpdateFavicon(tab, favicon));
-                        return true;
-                    }
+                    var favicon = System.Drawing.Image.FromStream(stream);
+                    SafeInvoke(() => TabManager.UpdateFavicon(tab, favicon));
+                    return true;
                 }
             }
             catch { }
@@ -644,11 +642,13 @@ namespace Project_Veldevex
         private void RefreshButton_Click(object sender, EventArgs e) => RefreshCurrentTab();
         private void HomeButton_Click(object sender, EventArgs e)
         {
-            var dialog = new HomeConfirmationDialog(BrowserConfig.CurrentEngine.HomeUrl);
-            dialog.ApplyFluentStyling(_themeService.IsDarkMode);
-            if (dialog.ShowDialog(this) == DialogResult.Yes)
+            using (var dialog = new HomeConfirmationDialog(BrowserConfig.CurrentEngine.HomeUrl))
             {
-                Navigate(BrowserConfig.CurrentEngine.HomeUrl);
+                dialog.ApplyFluentStyling(_themeService.IsDarkMode);
+                if (dialog.ShowDialog(this) == DialogResult.Yes)
+                {
+                    Navigate(BrowserConfig.CurrentEngine.HomeUrl);
+                }
             }
         }
         private void NewTabButton_Click(object sender, EventArgs e) => _tabManager?.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, false);
@@ -810,6 +810,9 @@ namespace Project_Veldevex
         {
             try
             {
+                // Only the generated page (NavigateToString gives it the origin about:blank) is
+                // answered; a web site the settings tab was navigated to is not.
+                if (e.Source != "about:blank") return;
                 // TryGetWebMessageAsString is used so that a non-string message produces no text
                 // here and returns early, instead of going through dispatch.
                 string message = e.TryGetWebMessageAsString();
@@ -1057,11 +1060,15 @@ namespace Project_Veldevex
                     var tab = _tabManager?.Tabs?.FirstOrDefault(t => t.IsSettingsTab);
                     if (tab?.WebView?.CoreWebView2 == null) return;
 
-                    // The whole Keys value is sent through ToString, so Control|N arrives as "N,
-                    // Control" (key first, modifier second). The page's updateHotkeys splits on
-                    // the comma and puts the first part in the modifier box. A value with two
-                    // modifiers has three parts, so it falls into the page's single-part branch.
-                    var hotkeyMap = HotkeyActions.ToDictionary(a => a, a => HotkeyConfig.GetKey(a).ToString());
+                    // Each value is sent as "modifier, key", so Control|N arrives as "Control, N".
+                    // The page's updateHotkeys splits on the comma and puts the first part in the
+                    // modifier box. A value with two modifiers has three parts, so it falls into
+                    // the page's single-part branch.
+                    var hotkeyMap = HotkeyActions.ToDictionary(a => a, a =>
+                    {
+                        var (modifier, key) = FormatHotkey(HotkeyConfig.GetKey(a));
+                        return modifier + ", " + key;
+                    });
                     var json = Newtonsoft.Json.JsonConvert.SerializeObject(hotkeyMap);
                     tab.WebView.CoreWebView2.PostWebMessageAsString("HOTKEYS_UPDATE:" + json);
                 }
@@ -1496,21 +1503,17 @@ namespace Project_Veldevex
                 if (File.Exists(localPath))
                 {
                     // The bytes are copied into a MemoryStream so the file is not held open. The
-                    // stream is disposed afterwards while the Image still refers to it.
-                    using (var ms = new MemoryStream(File.ReadAllBytes(localPath)))
-                    {
-                        faviconImg = System.Drawing.Image.FromStream(ms);
-                    }
+                    // stream stays open, as the Image needs it for its whole life.
+                    var ms = new MemoryStream(File.ReadAllBytes(localPath));
+                    faviconImg = System.Drawing.Image.FromStream(ms);
                 }
                 else
                 {
                     Assembly asm = Assembly.GetExecutingAssembly();
                     string resourceName = "Project_Veldevex.Resources.Screenshot_2026-08-22_041931-removebg-preview.png";
-                    using (var stream = asm.GetManifestResourceStream(resourceName))
-                    {
-                        if (stream != null)
-                            faviconImg = System.Drawing.Image.FromStream(stream);
-                    }
+                    var stream = asm.GetManifestResourceStream(resourceName);
+                    if (stream != null)
+                        faviconImg = System.Drawing.Image.FromStream(stream);
                 }
                 if (faviconImg != null) tab.TabItem.Icon = faviconImg;
                 _settingsTab = tab;
@@ -1786,13 +1789,13 @@ namespace Project_Veldevex
                 }
 
                 // Files next to the executable take priority. Embedded resources are searched only
-                // when a file is missing, and a matching resource then overwrites both slots.
+                // when a file is missing, and fill only the missing slot.
                 if (_settingsDarkImageBase64 == null || _settingsImageBase64 == null)
                 {
                     Assembly asm = Assembly.GetExecutingAssembly();
                     foreach (string resourceName in asm.GetManifestResourceNames())
                     {
-                        if (resourceName.Contains("Untitled88"))
+                        if (_settingsDarkImageBase64 == null && resourceName.Contains("Untitled88"))
                         {
                             using (var stream = asm.GetManifestResourceStream(resourceName))
                             using (var ms = new MemoryStream())
@@ -1802,7 +1805,7 @@ namespace Project_Veldevex
                             }
                             continue;
                         }
-                        if (resourceName.Contains("Untitled89"))
+                        if (_settingsImageBase64 == null && resourceName.Contains("Untitled89"))
                         {
                             using (var stream = asm.GetManifestResourceStream(resourceName))
                             using (var ms = new MemoryStream())
@@ -2058,7 +2061,7 @@ namespace Project_Veldevex
                 var tab = _tabManager.CurrentTab ?? _tabManager.CreateNewTab(NewTabTitle, d.Url, false);
                 if (tab.WebView?.CoreWebView2 == null)
                 {
-                    await tab.WebView.EnsureCoreWebView2Async(_webViewEnvironment).ConfigureAwait(false);
+                    await tab.WebView.EnsureCoreWebView2Async(_webViewEnvironment);
                 }
 
                 var restarted = new DownloadItem
@@ -2126,8 +2129,8 @@ namespace Project_Veldevex
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // The settings tab is not counted, so the browser plus the settings page alone does
-            // not trigger the confirmation.
-            int openTabCount = _tabManager.Tabs.Count(t => !t.IsSettingsTab);
+            // not trigger the confirmation. Before initialization there are no tabs yet.
+            int openTabCount = _tabManager?.Tabs.Count(t => !t.IsSettingsTab) ?? 0;
             if (AppSettings.AskBeforeClosingMultipleTabs && openTabCount > 1)
             {
                 using (var confirmForm = new CloseConfirmationForm(openTabCount, AppSettings.AskBeforeClosingMultipleTabs, AppSettings.OpenPreviousTabs, _themeService.IsDarkMode))
@@ -2150,8 +2153,9 @@ namespace Project_Veldevex
             }
 
             // SessionManager leaves the settings tab out, so the active index counts the other tabs
-            // only. InitializeAsync restores every saved tab by its title and URL.
-            if (AppSettings.OpenPreviousTabs)
+            // only. InitializeAsync restores every saved tab by its title and URL; closed before it
+            // ran, the saved session is kept as it is.
+            if (AppSettings.OpenPreviousTabs && _tabManager != null)
             {
                 var tabs = _tabManager.Tabs.ToList();
                 // IndexOf returns -1 when there is no current tab, and InitializeAsync then skips
@@ -2159,7 +2163,7 @@ namespace Project_Veldevex
                 int activeIndex = tabs.Where(t => !t.IsSettingsTab).ToList().IndexOf(_tabManager.CurrentTab);
                 SessionManager.SaveSession(tabs, activeIndex);
             }
-            else
+            else if (!AppSettings.OpenPreviousTabs)
             {
                 SessionManager.ClearSession();
             }
@@ -2175,9 +2179,10 @@ namespace Project_Veldevex
             {
                 try
                 {
-                    // Not awaited. The form keeps closing while the clear runs, and its result
-                    // message is posted to a tab that is being torn down.
-                    ClearBrowserCacheAsync();
+                    // The engine finishes the clear through the message loop, so messages are
+                    // pumped until it is done, before the tab manager is disposed below.
+                    var clear = ClearBrowserCacheAsync();
+                    while (!clear.IsCompleted) Application.DoEvents();
                 }
                 catch { }
             }

@@ -56,8 +56,10 @@ namespace Project_Veldevex
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
             {
                 // Must be set before any window is created; its return value is ignored, so a
-                // failure goes unnoticed.
-                SetProcessDpiAwareness((int)DpiAwareness.PerMonitorAware);
+                // failure goes unnoticed. Windows before 8.1 has no Shcore.dll or no such entry.
+                try { SetProcessDpiAwareness((int)DpiAwareness.PerMonitorAware); }
+                catch (DllNotFoundException) { }
+                catch (EntryPointNotFoundException) { }
             }
 
             Application.EnableVisualStyles();

@@ -133,6 +133,9 @@ namespace Project_Veldevex.Controls
             _titleLabel.MouseEnter += (s, e) => { _isHovered = true; Invalidate(); };
             _titleLabel.MouseLeave += (s, e) => { _isHovered = false; Invalidate(); };
 
+            _closeButton.MouseEnter += (s, e) => { _isHovered = true; Invalidate(); };
+            _closeButton.MouseLeave += (s, e) => { _isHovered = false; Invalidate(); };
+
             Size = new Size(200, 36);
             // Owner painting with double buffering avoids flicker; ResizeRedraw repaints the full
             // background and border on each resize.

@@ -386,8 +386,10 @@ namespace Project_Veldevex.UI
                 SelectFirstValidItem();
                 // Cancels favicon downloads from the previous list before new ones start, so late
                 // results for an old query are dropped by the token checks in LoadFaviconAsync.
+                // Their URLs leave the loading set now, so the new list can queue them again.
                 _faviconCts?.Cancel();
                 _faviconCts?.Dispose();
+                _loadingFavicons.Clear();
                 _faviconCts = new CancellationTokenSource();
                 // Only URLs not already in _loadingFavicons are queued. This prevents a second
                 // download for the same URL while one is in flight, and the entry is removed in
@@ -486,10 +488,13 @@ namespace Project_Veldevex.UI
             int y = e.Bounds.Top + (e.Bounds.Height - 16) / 2;
             if (icon != null)
             {
-                e.Graphics.DrawImage(icon, x, y, 16, 16);
+                // The image list hands out a new copy of an image on each read, so each is
+                // disposed once drawn.
+                using (icon) e.Graphics.DrawImage(icon, x, y, 16, 16);
                 // The pin is drawn on top of the favicon for history entries visited 3 or more
                 // times.
-                if (isFrequent) e.Graphics.DrawImage(_imageList.Images["pin"], x, y, 16, 16);
+                if (isFrequent)
+                    using (var pin = _imageList.Images["pin"]) e.Graphics.DrawImage(pin, x, y, 16, 16);
             }
 
             int txtX = e.Bounds.Left + (int)(32 * scale);
@@ -549,7 +554,8 @@ namespace Project_Veldevex.UI
 
         private void DrawSeparator(DrawItemEventArgs e)
         {
-            e.Graphics.FillRectangle(new SolidBrush(suggestionsList.BackColor), e.Bounds);
+            using (var brush = new SolidBrush(suggestionsList.BackColor))
+                e.Graphics.FillRectangle(brush, e.Bounds);
             using (var pen = new Pen(_themeService.IsDarkMode ? Color.FromArgb(100, 100, 100) : Color.LightGray))
             {
                 e.Graphics.DrawLine(pen, e.Bounds.Left + 5,
@@ -655,9 +661,10 @@ namespace Project_Veldevex.UI
             }
             finally
             {
-                // The entry is removed whether the download succeeds, fails or is cancelled, so a
-                // later list update may retry a URL that failed.
-                _loadingFavicons.Remove(url);
+                // The entry is removed whether the download succeeds or fails, so a later list
+                // update may retry a URL that failed. A cancelled one was removed at the cancel,
+                // and the URL may be loading again for the new list.
+                if (!token.IsCancellationRequested) _loadingFavicons.Remove(url);
             }
         }
 
@@ -665,12 +672,13 @@ namespace Project_Veldevex.UI
         {
             try
             {
-                string faviconUrl = $"{uri.Scheme}://{uri.Host}/favicon.ico";
+                string faviconUrl = $"{uri.Scheme}://{uri.Authority}/favicon.ico";
                 // ConfigureAwait(false) here affects only this helper's continuation. The caller's
                 // await still resumes on the UI thread.
                 var streamBytes = GetByteArrayWithCancellationAsync(faviconUrl, token)
                     .ConfigureAwait(false);
-                using var ms = new MemoryStream(await streamBytes);
+                // The stream stays open, as the image reads from it while it lives.
+                var ms = new MemoryStream(await streamBytes);
                 return Image.FromStream(ms) as Bitmap;
             }
             catch
@@ -687,7 +695,7 @@ namespace Project_Veldevex.UI
                 // decode as a bitmap.
                 string googleUrl = $"https://www.google.com/s2/favicons?domain={domain}&sz=16";
                 var streamBytes = await GetByteArrayWithCancellationAsync(googleUrl, token);
-                using var ms = new MemoryStream(streamBytes);
+                var ms = new MemoryStream(streamBytes);
                 return Image.FromStream(ms) as Bitmap;
             }
             catch

@@ -74,13 +74,14 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        public Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds dataKinds)
+        public async Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds dataKinds)
         {
+            // As with the engine, the clear completes later, through the caller's message loop.
+            await Task.Yield();
             if ((dataKinds & CoreWebView2BrowsingDataKinds.DiskCache) != 0 && Directory.Exists(_cacheFolder))
             {
                 foreach (var file in Directory.GetFiles(_cacheFolder)) File.Delete(file);
             }
-            return Task.CompletedTask;
         }
     }
 
@@ -111,7 +112,13 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         private readonly string _message;
-        internal CoreWebView2WebMessageReceivedEventArgs(string message) => _message = message;
+        internal CoreWebView2WebMessageReceivedEventArgs(string message, string source)
+        {
+            _message = message;
+            Source = source;
+        }
+        /// <summary>The address of the document that posted the message.</summary>
+        public string Source { get; }
         public string TryGetWebMessageAsString() => _message;
     }
 
@@ -149,6 +156,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<object> StateChanged;
 
         public void Cancel() => _cts.Cancel();
+
+        /// <summary>The stand-in takes no interrupted download up again (the engine can, for some).</summary>
+        public bool CanResume => false;
+        public void Resume() => throw new InvalidOperationException("This download cannot be resumed.");
 
         internal async Task RunAsync(HttpResponseMessage response, string path)
         {
@@ -236,8 +247,11 @@ namespace Microsoft.Web.WebView2.Core
         /// Plays the page's window.chrome.webview.postMessage(message): raises WebMessageReceived on
         /// the UI thread (stand-in only).
         /// </summary>
-        public void PostMessageFromPage(string message) =>
-            _ui.Post(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message)), null);
+        public void PostMessageFromPage(string message)
+        {
+            string source = Source;
+            _ui.Post(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message, source)), null);
+        }
 
         internal void Close() => _loadCts?.Cancel();
 

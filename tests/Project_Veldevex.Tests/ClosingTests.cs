@@ -77,7 +77,7 @@ namespace Project_Veldevex.Tests
                     foreach (var manager in Application.OpenForms.OfType<DownloadManagerForm>().ToList()) manager.Close();
                     Browser.Close(form);
                     Assert.Equal("Stopped", new DownloadManager().GetDownloads().Single(d => d.FileName == name).Status);
-                    await Ui.Until(() => Directory.GetFiles(cache).Length == 0);
+                    Assert.Empty(Directory.GetFiles(cache));
                 }
                 finally { AppSettings.ClearCacheOnExit = false; }
             }

@@ -43,12 +43,13 @@ namespace Project_Veldevex.Tests
                 form.Navigate("news.site");
                 form.Navigate("localhost");
                 form.Navigate("127.0.0.1");
+                form.Navigate("localhost:8080");
                 form.Navigate("a b&c");
-                await Ui.Until(() => requested.Count == 4);
+                await Ui.Until(() => requested.Count == 5);
 
                 Assert.Equal(new[]
                 {
-                    "https://news.site/", "https://localhost/", "https://127.0.0.1/",
+                    "https://news.site/", "https://localhost/", "https://127.0.0.1/", "https://localhost:8080/",
                     engine.SearchUrlTemplate.Replace("{query}", "a%20b%26c")
                 }, requested);
                 Assert.Equal("a b&c", history.GetRecentSearches(1).Single().Query);

@@ -151,6 +151,19 @@ namespace Project_Veldevex.Tests
                 await AskAsync(page, "GET_GPU_SETTINGS", "GPU_STATUS:");
                 Assert.Equal(count + 1, page.PostedWebMessages.Count);
                 Assert.Empty(Application.OpenForms.OfType<KeyCaptureForm>());
+
+                // A web site opened in the settings tab gets no answer and changes nothing.
+                using (var server = new PageServer())
+                {
+                    Browser.Tabs(form).SelectTab(Reflect.Get<WebView2Tab>(form, "_settingsTab"));
+                    await Browser.LoadAsync(form, server.Root + "site");
+                    string engine = BrowserConfig.SearchEngineName;
+                    page.PostMessageFromPage("SET_SEARCH_ENGINE:DuckDuckGo");
+                    page.PostMessageFromPage("GET_GPU_SETTINGS");
+                    await Task.Delay(300);
+                    Assert.Equal(count + 1, page.PostedWebMessages.Count);
+                    Assert.Equal(engine, BrowserConfig.SearchEngineName);
+                }
             }
             finally { Browser.Close(form); }
         });

@@ -22,7 +22,9 @@ namespace Project_Veldevex.Tests
 
                     Browser.Button(form, "＋").PerformClick();
                     var strip = Reflect.Get<TabStrip>(form, "_tabStrip");
-                    Reflect.Get<Button>(strip, "_newTabButton").PerformClick();
+                    var plus = Reflect.Get<Button>(strip, "_newTabButton");
+                    Assert.Same(plus, strip.GetChildAtPoint(new System.Drawing.Point(plus.Left + plus.Width / 2, plus.Top + plus.Height / 2)));
+                    plus.PerformClick();
                     Assert.Equal(3, manager.Tabs.Count);
                     Assert.All(manager.Tabs.Skip(1), t => Assert.Equal(BrowserConfig.CurrentEngine.HomeUrl, t.Url));
                     Assert.Same(manager.Tabs[2], manager.CurrentTab);
