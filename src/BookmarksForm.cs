@@ -374,11 +374,10 @@ namespace Project_Veldevex
                 return;
             if (_dragNode.Tag is string bookmarkId)
             {
-                // The bookmark is taken out of the first folder that lists it before being added
+                // The bookmark is taken out of the folder it was dragged from before being added
                 // to the target; dropping on Unfiled just leaves it without a folder.
-                var sourceFolder = _bookmarkService.GetFolders().FirstOrDefault(f => f.BookmarkIds.Contains(bookmarkId));
-                if (sourceFolder != null)
-                    _bookmarkService.RemoveBookmarkFromFolder(bookmarkId, sourceFolder.Id);
+                if (_dragNode.Parent?.Tag is string sourceFolderId)
+                    _bookmarkService.RemoveBookmarkFromFolder(bookmarkId, sourceFolderId);
                 if (targetFolderId != null)
                     _bookmarkService.AddBookmarkToFolder(bookmarkId, targetFolderId);
                 _treeView.BeginUpdate();

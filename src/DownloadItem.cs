@@ -67,11 +67,10 @@ namespace Project_Veldevex
         {
             get
             {
-                if (Status != DownloadStatus.Downloading || !_isActive || _averageSpeed <= 0)
+                // An unknown (zero) total size gives no time either.
+                if (Status != DownloadStatus.Downloading || !_isActive || _averageSpeed <= 0 || TotalBytes <= 0)
                     return "-";
 
-                // When TotalBytes is zero or unknown this goes negative, and the result falls
-                // through to a negative seconds string.
                 double bytesRemaining = TotalBytes - ReceivedBytes;
                 double secondsRemaining = bytesRemaining / _averageSpeed;
 
@@ -127,6 +126,10 @@ namespace Project_Veldevex
 
         public void Resume()
         {
+            // Only an operation the engine can take up again is resumed; one that Stop cancelled
+            // cannot be, and the item stays as it is.
+            if (DownloadOperation?.CanResume != true) return;
+            DownloadOperation.Resume();
             _isActive = true;
             Status = DownloadStatus.Downloading;
             // Resetting the timestamp keeps the paused interval out of the next speed sample. The

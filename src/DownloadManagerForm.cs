@@ -550,6 +550,8 @@ public class DownloadManagerForm : Form
             if (item.ImageIndex != iconIndex)
                 item.ImageIndex = iconIndex;
         }
+        // A selected row's new state may enable Restart or disable Stop.
+        if (item.Selected) UpdateButtonStates();
     }
 
     private void RemoveDownloadItem(string id)
@@ -691,8 +693,9 @@ public class DownloadManagerForm : Form
         deleteItem.Click += (s, ev) => DeleteDownload(download);
 
         // A new menu and new handlers are built on every right-click, each closing over this row's
-        // download.
+        // download. The menu is disposed once closed, after a clicked item has run.
         var contextMenu = new ContextMenuStrip();
+        contextMenu.Closed += (s, ev) => BeginInvoke(() => contextMenu.Dispose());
         contextMenu.Items.AddRange(
         [
             openFileItem,

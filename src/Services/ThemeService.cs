@@ -163,7 +163,8 @@ namespace Project_Veldevex.Services
 
         private void ApplyThemeToControl(Control control)
         {
-            if (control is ToolStrip toolStrip)
+            // StatusStrip derives from ToolStrip, so it is left to its own branch below.
+            if (control is ToolStrip toolStrip && control is not StatusStrip)
             {
                 toolStrip.BackColor = _darkModeEnabled ? Color.FromArgb(45, 45, 45) : Color.FromArgb(255, 255, 255);
                 toolStrip.ForeColor = _darkModeEnabled ? Color.White : Color.FromArgb(30, 30, 30);

@@ -99,8 +99,12 @@ namespace Project_Veldevex.Services
 
             try
             {
-                _httpClient.DefaultRequestHeaders.Add("User-Agent", "Project-Veldevex-Updater/1.0");
-                _httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
+                // Added on the first check only; later checks reuse them.
+                if (!_httpClient.DefaultRequestHeaders.Contains("User-Agent"))
+                {
+                    _httpClient.DefaultRequestHeaders.Add("User-Agent", "Project-Veldevex-Updater/1.0");
+                    _httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
+                }
 
                 // The manifest host must pass the same HTTPS and host allow-list check as the
                 // package itself.
@@ -208,9 +212,10 @@ namespace Project_Veldevex.Services
                 // The order matters. The updater is extracted first, then the package is
                 // downloaded, then the hash is checked. The user is only asked after the package
                 // is verified.
-                await ExtractUpdaterResourceAsync(updaterPath, tempDir).ConfigureAwait(false);
-                await DownloadUpdateAsync(zipPath, _downloadCts.Token).ConfigureAwait(false);
-                await VerifyDownloadAsync(zipPath).ConfigureAwait(false);
+                // Each step resumes on the caller's (UI) thread, which shows the dialogs below.
+                await ExtractUpdaterResourceAsync(updaterPath, tempDir);
+                await DownloadUpdateAsync(zipPath, _downloadCts.Token);
+                await VerifyDownloadAsync(zipPath);
 
                 DialogResult result = MessageBox.Show(
                     _isUpdateMandatory
@@ -429,7 +434,7 @@ namespace Project_Veldevex.Services
                     // The value is derived from the manifest size. It is clamped to 100 for the
                     // event, while the status text shows the unclamped figure.
                     int    percent      = (int)((long)downloadedBytes * 100 / _totalBytes);
-                    double speed        = (downloadedBytes - lastBytes) / (now - lastReportTime) * 1000;
+                    double speed        = (double)(downloadedBytes - lastBytes) / (now - lastReportTime) * 1000;
                     // Speeds above 1 MiB/s are shown in MB/s, otherwise in KB/s.
                     string speedStr     = speed > 1024 * 1024 ? $"{speed / (1024.0 * 1024.0):0.0} MB/s" : $"{speed / 1024.0:0.0} KB/s";
 

@@ -17,11 +17,13 @@ namespace Project_Veldevex.Tests
         private static void Click(BookmarksForm manager, string button) =>
             Reflect.Get<ToolStripButton>(manager, button).PerformClick();
 
-        private static void Drop(BookmarksForm manager, string bookmark, string target)
+        /// <summary>Drags the bookmark (the one listed under folder "from", if given) onto the target.</summary>
+        private static void Drop(BookmarksForm manager, string bookmark, string target, string from = null)
         {
             var tree = Reflect.Get<TreeView>(manager, "_treeView");
             var targetNode = Node(manager, target);
-            typeof(BookmarksForm).GetField("_dragNode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(manager, Node(manager, bookmark));
+            var dragged = from == null ? Node(manager, bookmark) : Node(manager, from).Nodes.Cast<TreeNode>().First(n => n.Text.EndsWith(bookmark));
+            typeof(BookmarksForm).GetField("_dragNode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(manager, dragged);
             var point = tree.PointToScreen(new Point(targetNode.Bounds.X + 2, targetNode.Bounds.Y + 2));
             Reflect.Call(manager, "TreeView_DragDrop", tree, new DragEventArgs(null, 0, point.X, point.Y, DragDropEffects.Move, DragDropEffects.Move));
         }
@@ -49,6 +51,15 @@ namespace Project_Veldevex.Tests
                 Assert.Equal("Alpha", service.GetBookmarksInFolder(folder.Id).Single().Title);
                 Drop(manager, "Alpha", "Unfiled");
                 Assert.Empty(service.GetBookmarksInFolder(folder.Id));
+
+                string alpha = service.GetBookmarks().Single(b => b.Title == "Alpha").Id;
+                var home = service.AddFolder("Home");
+                var play = service.AddFolder("Play");
+                service.AddBookmarkToFolder(alpha, folder.Id);
+                service.AddBookmarkToFolder(alpha, home.Id);
+                Reflect.Call(manager, "LoadBookmarks");
+                Drop(manager, "Alpha", "Play", from: "Home");
+                Assert.Equal(new[] { folder.Id, play.Id }, service.GetFolders().Where(f => f.BookmarkIds.Contains(alpha)).Select(f => f.Id));
 
                 Reflect.Get<TreeView>(manager, "_treeView").SelectedNode = Node(manager, "Beta");
                 Ui.Answer("MessageBoxForm", DialogResult.Yes);

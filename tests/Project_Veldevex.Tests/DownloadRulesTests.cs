@@ -81,6 +81,8 @@ namespace Project_Veldevex.Tests
             Assert.Equal("9.8 KB", item.SizeFormatted);
 
             item.Stop();
+            item.Resume();
+            Assert.Equal("Stopped", item.Status);
             Assert.Equal(0, item.AverageSpeed);
             Assert.Equal("-", item.TimeRemainingFormatted);
             item.UpdateProgress(5000, start.AddSeconds(2));
