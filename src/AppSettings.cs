@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace Project_Veldevex
 {
     /// <summary>
-    /// [SPRINT2] URL configuration structure for external config file
+    /// URL configuration structure for external config file
     /// </summary>
     [Serializable]
     public class UrlSettings
@@ -35,7 +35,7 @@ namespace Project_Veldevex
         private static readonly string CacheSettingsFilePath = Path.Combine(SettingsDirectory, "cache.xml");
         private static readonly string CleanExitFlagPath = Path.Combine(SettingsDirectory, "cleanexit.flag");
 
-        // [SPRINT2] URL configuration cache for thread-safe access
+        // URL configuration cache for thread-safe access
         private static string _cachedDefaultHomePage = null;
         private static string _cachedUpdateManifestUrl = null;
         private static string _cachedGithubApiLatestRelease = null;
@@ -70,7 +70,7 @@ namespace Project_Veldevex
         private const string DefaultGoogleUrl = "https://www.google.com/";
 
         /// <summary>
-        /// [SPRINT2] Gets the default home page URL from external config file with fallback.
+        /// Gets the default home page URL from external config file with fallback.
         /// </summary>
         public static string DefaultHomePage
         {
@@ -97,7 +97,7 @@ namespace Project_Veldevex
         private static CacheSettings _cacheSettings;
 
         /// <summary>
-        /// [SPRINT2] Gets the update manifest URL from external config file with validation.
+        /// Gets the update manifest URL from external config file with validation.
         /// </summary>
         public static string UpdateManifestUrl
         {
@@ -135,7 +135,7 @@ namespace Project_Veldevex
         }
 
         /// <summary>
-        /// [SPRINT2] Gets the GitHub API latest release URL from external config file with validation.
+        /// Gets the GitHub API latest release URL from external config file with validation.
         /// </summary>
         public static string GithubApiLatestRelease
         {
@@ -173,7 +173,7 @@ namespace Project_Veldevex
         }
 
         /// <summary>
-        /// [SPRINT2] Checks if the URL configuration is valid and complete.
+        /// Checks if the URL configuration is valid and complete.
         /// </summary>
         public static bool AreUpdateUrlsConfigured
         {
@@ -225,13 +225,13 @@ namespace Project_Veldevex
             LoadSettings();
             LoadCacheSettings();
 
-            // [SPRINT2] Validate URL configuration on startup
+            // Validate URL configuration on startup
             if (!AreUpdateUrlsConfigured)
             {
                 try
                 {
                     System.Diagnostics.Debug.WriteLine(
-                        $"[SPRINT2 WARNING] Update URLs are not properly configured. Check {UrlConfigFilePath}");
+                        $"[WARNING] Update URLs are not properly configured. Check {UrlConfigFilePath}");
                 }
                 catch { /* Ignore */ }
             }
@@ -421,7 +421,7 @@ namespace Project_Veldevex
             }
         }
 
-        // ============= SPRINT2 URL CONFIGURATION MANAGEMENT =============
+        // ============= URL CONFIGURATION MANAGEMENT =============
 
         private static void EnsureUrlConfigExists()
         {
@@ -432,7 +432,7 @@ namespace Project_Veldevex
         }
 
         /// <summary>
-        /// [SPRINT2] Creates default URL configuration file using environment variables.
+        /// Creates default URL configuration file using environment variables.
         /// </summary>
         public static void CreateDefaultUrlConfig()
         {
