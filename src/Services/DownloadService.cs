@@ -19,24 +19,12 @@ namespace Project_Veldevex.Services
         public event EventHandler<DownloadItem> DownloadAdded;
         public event EventHandler<DownloadItem> DownloadUpdated;
 
-        /// <summary>
-        /// Executes GetDownloads.
-        /// </summary>
-
         public List<DownloadItem> GetDownloads() => _downloadManager.GetDownloads();
-        /// <summary>
-        /// Executes AddDownload.
-        /// </summary>
-
         public void AddDownload(DownloadItem item)
         {
             _downloadManager.AddDownload(item);
             DownloadAdded?.Invoke(this, item);
         }
-
-        /// <summary>
-        /// Executes UpdateDownload.
-        /// </summary>
 
         public void UpdateDownload(DownloadItem item)
         {
@@ -44,25 +32,9 @@ namespace Project_Veldevex.Services
             DownloadUpdated?.Invoke(this, item);
         }
 
-        /// <summary>
-        /// Executes RemoveDownload.
-        /// </summary>
-
         public bool RemoveDownload(string id) => _downloadManager.RemoveDownload(id);
-        /// <summary>
-        /// Executes ClearCompleted.
-        /// </summary>
-
         public void ClearCompleted() => _downloadManager.ClearCompleted();
-        /// <summary>
-        /// Executes ClearAll.
-        /// </summary>
-
         public void ClearAll() => _downloadManager.ClearAll();
-
-        /// <summary>
-        /// Executes HandleDownloadStarting.
-        /// </summary>
 
         public void HandleDownloadStarting(CoreWebView2DownloadStartingEventArgs e)
         {
@@ -149,10 +121,6 @@ namespace Project_Veldevex.Services
             };
         }
 
-        /// <summary>
-        /// Executes StopAllDownloads.
-        /// </summary>
-
         public void StopAllDownloads()
         {
             // A copy of the operations is iterated, because the collection is cleared afterwards
@@ -176,10 +144,6 @@ namespace Project_Veldevex.Services
             }
             _downloadManager.SaveDownloadHistory();
         }
-
-        /// <summary>
-        /// Executes CleanupStuckDownloads.
-        /// </summary>
 
         public void CleanupStuckDownloads()
         {

@@ -82,10 +82,6 @@ namespace Project_Veldevex.Services
             };
         }
 
-        /// <summary>
-        /// Executes CheckForUpdateAsync.
-        /// </summary>
-
         public async Task<bool> CheckForUpdateAsync()
         {
             // When no update URLs are configured, the method reports "no update" through the event
@@ -171,10 +167,6 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes StartUpdateAsync.
-        /// </summary>
-
         public async Task StartUpdateAsync()
         {
             // A fresh token source is made for each attempt, so CancelUpdate only affects the
@@ -255,19 +247,11 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes CancelUpdate.
-        /// </summary>
-
         public void CancelUpdate()
         {
             // This does nothing if no download has been started yet.
             _downloadCts?.Cancel();
         }
-
-        /// <summary>
-        /// Executes ProcessAvailableUpdateAsync.
-        /// </summary>
 
         private async Task<bool> ProcessAvailableUpdateAsync(BrowserVersion latest)
         {
@@ -318,10 +302,6 @@ namespace Project_Veldevex.Services
             return true;
         }
 
-        /// <summary>
-        /// Executes ExtractUpdaterResourceAsync.
-        /// </summary>
-
         private static async Task ExtractUpdaterResourceAsync(string updaterPath, string tempDir)
         {
             // The exact name is tried first. If it is absent, any resource ending in
@@ -358,10 +338,6 @@ namespace Project_Veldevex.Services
                 }
             }
         }
-
-        /// <summary>
-        /// Executes DownloadUpdateAsync.
-        /// </summary>
 
         private async Task DownloadUpdateAsync(string zipPath, CancellationToken cancellationToken)
         {
@@ -401,10 +377,6 @@ namespace Project_Veldevex.Services
                 }
             }
         }
-
-        /// <summary>
-        /// Executes CopyStreamWithProgressAsync.
-        /// </summary>
 
         private async Task CopyStreamWithProgressAsync(Stream source, FileStream destination, CancellationToken cancellationToken)
         {
@@ -460,10 +432,6 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes VerifyDownloadAsync.
-        /// </summary>
-
         private async Task VerifyDownloadAsync(string zipPath)
         {
             var tempDir = Path.GetTempPath();
@@ -493,10 +461,6 @@ namespace Project_Veldevex.Services
                 throw new InvalidDataException($"Download corrupted: hash mismatch. Expected: {_expectedHash}, Actual: {hashString}");
             }
         }
-
-        /// <summary>
-        /// Executes LaunchUpdater.
-        /// </summary>
 
         private static void LaunchUpdater(string updaterPath, string zipPath)
         {
@@ -534,19 +498,11 @@ namespace Project_Veldevex.Services
             Application.Exit();
         }
 
-        /// <summary>
-        /// Executes CleanupUpdateFiles.
-        /// </summary>
-
         private static void CleanupUpdateFiles(string zipPath, string updaterPath)
         {
             CleanupSingleFile(zipPath);
             CleanupSingleFile(updaterPath);
         }
-
-        /// <summary>
-        /// Executes CleanupSingleFile.
-        /// </summary>
 
         private static void CleanupSingleFile(string path)
         {
@@ -576,10 +532,6 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes LogError.
-        /// </summary>
-
         private static void LogError(string context, Exception ex)
         {
             try
@@ -597,10 +549,6 @@ namespace Project_Veldevex.Services
             {
             }
         }
-
-        /// <summary>
-        /// Executes IsValidDownloadUrl.
-        /// </summary>
 
         private static bool IsValidDownloadUrl(string url)
         {
@@ -625,10 +573,6 @@ namespace Project_Veldevex.Services
             return AllowedDownloadHosts.Any(allowed =>
                 host == allowed || host.EndsWith("." + allowed, StringComparison.OrdinalIgnoreCase));
         }
-
-        /// <summary>
-        /// Executes ValidateDownloadUrlForRequest.
-        /// </summary>
 
         private static bool ValidateDownloadUrlForRequest(string url)
         {
@@ -680,10 +624,6 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes SanitizeFileName.
-        /// </summary>
-
         private static string SanitizeFileName(string input)
         {
             if (string.IsNullOrWhiteSpace(input))
@@ -726,10 +666,6 @@ namespace Project_Veldevex.Services
             return string.IsNullOrWhiteSpace(sanitized) ? "invalid_version" : sanitized;
         }
 
-        /// <summary>
-        /// Executes ValidatePathInDirectory.
-        /// </summary>
-
         private static void ValidatePathInDirectory(string fullPath, string expectedBaseDirectory)
         {
             var fullExpectedBase = Path.GetFullPath(expectedBaseDirectory);
@@ -749,10 +685,6 @@ namespace Project_Veldevex.Services
             }
         }
 
-        /// <summary>
-        /// Executes Dispose.
-        /// </summary>
-
         protected virtual void Dispose(bool disposing)
         {
             // The HTTP client and the token source are released once. Repeated calls do nothing.
@@ -766,10 +698,6 @@ namespace Project_Veldevex.Services
                 _disposed = true;
             }
         }
-
-        /// <summary>
-        /// Executes Dispose.
-        /// </summary>
 
         public void Dispose()
         {
