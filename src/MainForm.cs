@@ -212,7 +212,7 @@ namespace Project_Veldevex
                 if (t.IsFaulted)
                 {
                     BeginInvoke(new Action(() =>
-                        MessageBox.Show("Initialization failed: " + t.Exception?.InnerException?.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error)));
+                        MessageBox.Show("Initialization failed: " + t.Exception?.InnerException?.Message, ErrorDialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Error)));
                 }
             }, TaskScheduler.Default);
             FormClosing += MainForm_FormClosing;
@@ -263,7 +263,7 @@ namespace Project_Veldevex
                 {
                     foreach (var entry in session.Tabs)
                     {
-                        _tabManager.CreateNewTab(entry.Title ?? "New Tab", entry.Url, isSettingsTab: false);
+                        _tabManager.CreateNewTab(entry.Title ?? NewTabTitle, entry.Url, isSettingsTab: false);
                     }
                     // Guards against a saved index that is -1 or beyond the restored tab list.
                     if (session.ActiveIndex >= 0 && session.ActiveIndex < _tabManager.Tabs.Count)
@@ -280,7 +280,7 @@ namespace Project_Veldevex
             // starts with no tabs.
             if (!openedPreviousSession)
             {
-                _tabManager.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
+                _tabManager.CreateNewTab(NewTabTitle, BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
             }
 
             _tabStrip.UpdateLayout();
@@ -346,8 +346,8 @@ namespace Project_Veldevex
 
         public void Navigate(string url)
         {
-            var cwv = _tabManager?.CurrentTab;
-            if (cwv?.WebView?.CoreWebView2 == null) return;
+            var tab = _tabManager?.CurrentTab;
+            if (tab?.WebView?.CoreWebView2 == null) return;
 
             url = url?.Trim();
             if (string.IsNullOrEmpty(url)) return;
@@ -356,7 +356,7 @@ namespace Project_Veldevex
             // host, as in "example.com:80" or "localhost:8080": that is a host with a port.
             if (Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !IsLikelyHostname(absolute.Scheme))
             {
-                cwv.WebView.CoreWebView2.Navigate(url);
+                tab.WebView.CoreWebView2.Navigate(url);
                 return;
             }
 
@@ -365,7 +365,7 @@ namespace Project_Veldevex
                 string withScheme = "https://" + url;
                 if (Uri.TryCreate(withScheme, UriKind.Absolute, out _))
                 {
-                    cwv.WebView.CoreWebView2.Navigate(withScheme);
+                    tab.WebView.CoreWebView2.Navigate(withScheme);
                     return;
                 }
 
@@ -389,13 +389,13 @@ namespace Project_Veldevex
 
         public void NavigateSearch(string query)
         {
-            var cwv = _tabManager?.CurrentTab;
-            if (cwv?.WebView?.CoreWebView2 != null)
+            var tab = _tabManager?.CurrentTab;
+            if (tab?.WebView?.CoreWebView2 != null)
             {
                 // The query is percent-encoded before it replaces {query}, so "a b&c" becomes
                 // "a%20b%26c" in the URL.
                 string searchUrl = BrowserConfig.CurrentEngine.SearchUrlTemplate.Replace("{query}", Uri.EscapeDataString(query));
-                cwv.WebView.CoreWebView2.Navigate(searchUrl);
+                tab.WebView.CoreWebView2.Navigate(searchUrl);
                 _historyService.AddSearch(query);
             }
         }
@@ -437,7 +437,7 @@ namespace Project_Veldevex
             if (tab?.WebView != null)
             {
                 addressBar.Text = tab.WebView.Source?.ToString() ?? "";
-                Text = (tab.WebView.CoreWebView2?.DocumentTitle ?? "New Tab") + " - Project Veldevex";
+                Text = (tab.WebView.CoreWebView2?.DocumentTitle ?? NewTabTitle) + " - Project Veldevex";
                 UpdateNavButtons();
 
                 UpdateRefreshButtonState();
@@ -462,7 +462,7 @@ namespace Project_Veldevex
             if (tab == _tabManager.CurrentTab)
             {
                 progressBar.Visible = false;
-                statusLabel.Text = "Ready";
+                statusLabel.Text = StatusReady;
                 UpdateNavButtons();
 
                 UpdateRefreshButtonState();
@@ -477,7 +477,7 @@ namespace Project_Veldevex
                 // DocumentTitle just below.
                 _historyService.AddVisit(tab.Url, tab.Title);
                 string title = tab.WebView.CoreWebView2?.DocumentTitle;
-                if (string.IsNullOrEmpty(title)) title = "New Tab";
+                if (string.IsNullOrEmpty(title)) title = NewTabTitle;
                 tab.Title = title;
                 tab.TabItem.Title = title;
                 // Fire-and-forget. The favicon lookup handles its own errors and marshals back to
@@ -601,7 +601,7 @@ namespace Project_Veldevex
             else
             {
                 _updateButton.Visible = false;
-                statusLabel.Text = "Ready";
+                statusLabel.Text = StatusReady;
             }
         }
         private void OnUpdateProgressChanged(object sender, UpdateProgressEventArgs e)
@@ -651,7 +651,7 @@ namespace Project_Veldevex
                 }
             }
         }
-        private void NewTabButton_Click(object sender, EventArgs e) => _tabManager?.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, false);
+        private void NewTabButton_Click(object sender, EventArgs e) => _tabManager?.CreateNewTab(NewTabTitle, BrowserConfig.CurrentEngine.HomeUrl, false);
         private void GoButton_Click(object sender, EventArgs e) => Navigate(addressBar.Text);
         private void UpdateButton_Click(object sender, EventArgs e) => _updateService.StartUpdateAsync();
         private void AboutButton_Click(object sender, EventArgs e)
@@ -1150,7 +1150,7 @@ namespace Project_Veldevex
             // captured value are stripped first, so the capture dialog cannot change the modifier.
             Keys currentModifiers = current & (Keys.Control | Keys.Shift | Keys.Alt);
             Keys keyPart = captured & ~(Keys.Control | Keys.Shift | Keys.Alt);
-            Keys newFull = (Keys)((int)currentModifiers | (int)keyPart);
+            Keys newFull = currentModifiers | keyPart;
             HotkeyConfig.SetKey(action, newFull);
             SendSingleHotkeyUpdate(action, newFull);
         }
@@ -1256,7 +1256,7 @@ namespace Project_Veldevex
             switch (action)
             {
                 case HotkeyActionNewTab:
-                    _tabManager?.CreateNewTab("New Tab", BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
+                    _tabManager?.CreateNewTab(NewTabTitle, BrowserConfig.CurrentEngine.HomeUrl, isSettingsTab: false);
                     break;
                 case HotkeyActionBack: GoBack(); break;
                 case HotkeyActionForward: GoForward(); break;
@@ -1349,7 +1349,7 @@ namespace Project_Veldevex
                         if (statusLabel != null && !statusLabel.IsDisposed &&
                             statusLabel.Text == $"Search engine changed to {engineName}")
                         {
-                            statusLabel.Text = "Ready";
+                            statusLabel.Text = StatusReady;
                         }
                         timer.Stop();
                         timer.Dispose();
@@ -1555,7 +1555,7 @@ namespace Project_Veldevex
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Settings error: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Settings error: " + ex.Message, ErrorDialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
