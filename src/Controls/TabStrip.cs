@@ -236,28 +236,26 @@ namespace Project_Veldevex.Controls
                 return;
             }
 
-            int x = 0;
             int tabHeight = 36;
-            int tabWidth = 30;
+            int newTabButtonWidth = 30;
             int padding = 4;
-            int tabAreaWidth = ClientSize.Width - tabWidth - padding * 2;
+            int tabAreaWidth = ClientSize.Width - newTabButtonWidth - padding * 2;
             // Width is shared among tabs and kept within 100 to 220px; e.g. a 700px strip with 5
             // tabs: (700-30-8-10)/5 = 130. Max(1, ...) guards against division by zero.
-            int totalTabWidth = Math.Min(220, Math.Max(100, (tabAreaWidth - 10) / Math.Max(1, _tabs.Count)));
+            int tabWidth = Math.Min(220, Math.Max(100, (tabAreaWidth - 10) / Math.Max(1, _tabs.Count)));
 
             int startX = padding;
             int y = (ClientSize.Height - tabHeight) / 2;
 
             foreach (var tab in _tabs)
             {
-                tab.Size = new Size(totalTabWidth, tabHeight);
+                tab.Size = new Size(tabWidth, tabHeight);
                 tab.Location = new Point(startX, y);
-                startX += totalTabWidth;
                 // Ends as the right edge of the last tab, where the "+" button goes.
-                x = startX;
+                startX += tabWidth;
             }
 
-            _newTabButton.Location = new Point(x + padding, (ClientSize.Height - 28) / 2);
+            _newTabButton.Location = new Point(startX + padding, (ClientSize.Height - 28) / 2);
             _newTabButton.Height = 28;
         }
 
@@ -325,8 +323,6 @@ namespace Project_Veldevex.Controls
                 _tabsContainer.Controls.SetChildIndex(movedTab, newIndex);
                 _lastLayoutSize = Size.Empty;
                 UpdateLayout();
-                if (_selectedTab == movedTab)
-                    _selectedTab = movedTab;
             }
         }
 
