@@ -182,7 +182,7 @@ namespace Project_Veldevex
                 action(wv);
         }
 
-        public void OnDpiChanged(int _newDpi)
+        public void OnDpiChanged(int newDpi)
         {
             RefreshWebViewSizes();
         }
