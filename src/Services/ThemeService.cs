@@ -37,8 +37,7 @@ namespace Project_Veldevex.Services
                 if (File.Exists(_settingsPath))
                 {
                     var lines = File.ReadAllLines(_settingsPath);
-                    // This prefix must stay equal to DarkModeSettingKey plus "=".
-                    var line = lines.FirstOrDefault(l => l.StartsWith("DarkModeEnabled="));
+                    var line = lines.FirstOrDefault(l => l.StartsWith(DarkModeSettingKey + "="));
                     if (line != null)
                     {
                         // For example, "DarkModeEnabled=False" gives "False". Any text bool.Parse
