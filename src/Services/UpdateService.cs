@@ -405,7 +405,7 @@ namespace Project_Veldevex.Services
                 {
                     // The value is derived from the manifest size. It is clamped to 100 for the
                     // event, while the status text shows the unclamped figure.
-                    int    percent      = (int)((long)downloadedBytes * 100 / _totalBytes);
+                    int    percent      = (int)(downloadedBytes * 100 / _totalBytes);
                     double speed        = (double)(downloadedBytes - lastBytes) / (now - lastReportTime) * 1000;
                     // Speeds above 1 MiB/s are shown in MB/s, otherwise in KB/s.
                     string speedStr     = speed > 1024 * 1024 ? $"{speed / (1024.0 * 1024.0):0.0} MB/s" : $"{speed / 1024.0:0.0} KB/s";
