@@ -24,7 +24,7 @@ public class DownloadManagerForm : Form
     private ImageList _fileTypeIcons;
     private ListView _downloadsListView;
     private ToolStrip _toolStrip;
-    private ToolStripButton _resumeButton;
+    private ToolStripButton _restartButton;
     private ToolStripButton _stopButton;
     private ToolStripButton _deleteButton;
     private ToolStripButton _stopAllButton;
@@ -105,7 +105,7 @@ public class DownloadManagerForm : Form
             new ColumnHeader { Text = "Last Try", Width = 150 }
         ]);
 
-        _resumeButton.Click += ResumeButton_Click;
+        _restartButton.Click += RestartButton_Click;
         _stopButton.Click += StopButton_Click;
         _deleteButton.Click += DeleteButton_Click;
         _stopAllButton.Click += StopAllButton_Click;
@@ -624,7 +624,7 @@ public class DownloadManagerForm : Form
 
         var hasDownloading = _selectedDownloads.Any(d => d.Status == "Downloading");
 
-        _resumeButton.Enabled = hasSelection && hasStoppedOrFailed;
+        _restartButton.Enabled = hasSelection && hasStoppedOrFailed;
         _stopButton.Enabled = hasSelection && hasDownloading;
         _deleteButton.Enabled = hasSelection;
     }
@@ -667,8 +667,8 @@ public class DownloadManagerForm : Form
                          Directory.Exists(Path.GetDirectoryName(download.FilePath))
         };
 
-        // Restart removes this entry and creates a new one through ResumeDownload.
-        var resumeItem = new ToolStripMenuItem("Restart Download (Removes This Entry)")
+        // Restart removes this entry and creates a new one through RestartDownload.
+        var restartItem = new ToolStripMenuItem("Restart Download (Removes This Entry)")
         {
             Enabled = download.Status == "Stopped" ||
                           download.Status == "Failed" ||
@@ -688,7 +688,7 @@ public class DownloadManagerForm : Form
 
         openFileItem.Click += (s, ev) => OpenFile(download);
         openFolderItem.Click += (s, ev) => OpenFolder(download);
-        resumeItem.Click += (s, ev) => ResumeDownload(download);
+        restartItem.Click += (s, ev) => RestartDownload(download);
         stopItem.Click += (s, ev) => StopDownload(download);
         deleteItem.Click += (s, ev) => DeleteDownload(download);
 
@@ -701,7 +701,7 @@ public class DownloadManagerForm : Form
             openFileItem,
             openFolderItem,
             new ToolStripSeparator(),
-            resumeItem,
+            restartItem,
             stopItem,
             deleteItem
         ]);
@@ -709,12 +709,12 @@ public class DownloadManagerForm : Form
         contextMenu.Show(_downloadsListView, location);
     }
 
-    private void ResumeButton_Click(object? sender, EventArgs e)
+    private void RestartButton_Click(object? sender, EventArgs e)
     {
         // ToList copies the selection, because deleting or restarting rows raises selection
         // changes that rebuild _selectedDownloads during the loop.
         foreach (var download in _selectedDownloads.ToList())
-            ResumeDownload(download);
+            RestartDownload(download);
     }
 
     private void StopButton_Click(object? sender, EventArgs e)
@@ -897,7 +897,7 @@ public class DownloadManagerForm : Form
     /// Only stopped, failed, cancelled or paused downloads can restart. Any other state returns
     /// silently, which also guards the context menu and toolbar paths.
     /// </summary>
-    private void ResumeDownload(DownloadItem d)
+    private void RestartDownload(DownloadItem d)
     {
         if (d.Status != "Stopped" &&
         d.Status != "Failed" &&
@@ -1147,7 +1147,7 @@ public class DownloadManagerForm : Form
         var resources = new ComponentResourceManager(typeof(DownloadManagerForm));
         _fileTypeIcons = new ImageList(components);
         _toolStrip = new ToolStrip();
-        _resumeButton = new ToolStripButton();
+        _restartButton = new ToolStripButton();
         _stopButton = new ToolStripButton();
         _deleteButton = new ToolStripButton();
         _stopAllButton = new ToolStripButton();
@@ -1170,7 +1170,7 @@ public class DownloadManagerForm : Form
         _toolStrip.GripStyle = ToolStripGripStyle.Hidden;
         _toolStrip.Items.AddRange(
         [
-            _resumeButton,
+            _restartButton,
             _stopButton,
             _deleteButton,
             _stopAllButton,
@@ -1185,17 +1185,17 @@ public class DownloadManagerForm : Form
         _toolStrip.Size = new Size(984, 45);
         _toolStrip.TabIndex = 0;
 
-        _resumeButton.BackColor = Color.Transparent;
-        _resumeButton.DisplayStyle = ToolStripItemDisplayStyle.Text;
-        _resumeButton.Enabled = false;
-        _resumeButton.Font = new Font("Segoe UI", 9F);
-        _resumeButton.ForeColor = Color.FromArgb(0, 120, 215);
-        _resumeButton.Margin = new Padding(2);
-        _resumeButton.Name = "_resumeButton";
-        _resumeButton.Padding = new Padding(8, 4, 8, 4);
-        _resumeButton.Size = new Size(76, 37);
-        _resumeButton.Text = "▶ Restart";
-        _resumeButton.ToolTipText = "Restart selected download (removes old entry)";
+        _restartButton.BackColor = Color.Transparent;
+        _restartButton.DisplayStyle = ToolStripItemDisplayStyle.Text;
+        _restartButton.Enabled = false;
+        _restartButton.Font = new Font("Segoe UI", 9F);
+        _restartButton.ForeColor = Color.FromArgb(0, 120, 215);
+        _restartButton.Margin = new Padding(2);
+        _restartButton.Name = "_restartButton";
+        _restartButton.Padding = new Padding(8, 4, 8, 4);
+        _restartButton.Size = new Size(76, 37);
+        _restartButton.Text = "▶ Restart";
+        _restartButton.ToolTipText = "Restart selected download (removes old entry)";
 
         _stopButton.BackColor = Color.Transparent;
         _stopButton.DisplayStyle = ToolStripItemDisplayStyle.Text;
